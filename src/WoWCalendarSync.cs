@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -21,6 +22,7 @@ namespace WoWCalendarSync
         public string[] INVITESTATUS = { "INVITED", "ACCEPTED", "DECLINED", "CONFIRMED", "OUT", "STANDBY", "SIGNEDUP", "NOT_SIGNEDUP", "TENTATIVE" };
         public string ics;
         public static string UUID;
+        public static string ServerUrl = ConfigurationManager.AppSettings["ServerUrl"];
         private System.ComponentModel.IContainer components = null;
 
         public WoWCalendarSync()
@@ -38,7 +40,7 @@ namespace WoWCalendarSync
                 // Two GUID strings of 36 characters each are joined, giving a 72-character id.
                 UUID = Guid.NewGuid().ToString() + Guid.NewGuid().ToString();
                 // The link file is written only when a new id is created.
-                File.WriteAllText(AppPath + "YourCalendarLink.txt", "https://calendar-sync.example/data/" + UUID + ".ics");
+                File.WriteAllText(Path.Combine(AppPath, "YourCalendarLink.txt"), ServerUrl + "data/" + UUID + ".ics");
             }
 
             // The config is rewritten on every start with the current id.
@@ -205,10 +207,11 @@ namespace WoWCalendarSync
 
         public static bool UploadData(string id, string data)
         {
-            string url = "https://calendar-sync.example/cal-api.php?id=" + UUID + "&data=" + data;
+            string url = ServerUrl + "cal-api.php?id=" + UUID + "&data=" + data;
             WebClient wc = new WebClient();
             StreamReader sr = new StreamReader(wc.OpenRead(url));
             string json = sr.ReadToEnd();
+            sr.Close();
 
             GC.Collect();
 
