@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
@@ -110,13 +111,13 @@ namespace WoWCalendarSync
                         string[] Info = File.ReadAllText(Files[0]).Replace("\\", "").Split('$');
                         dynamic data = JsonConvert.DeserializeObject(Info[2]);
 
-                        // The feed is rebuilt and uploaded only when the marker changes.
+                        // The feed is rebuilt and uploaded only when the marker differs from the last
+                        // uploaded one.
                         // LastUpdate starts at 0, so the first tick rebuilds unless the marker is
                         // 0. A non-numeric marker throws and ends up in the catch below.
                         if (LastUpdate != int.Parse(Info[1]))
                         {
                             Log("Calendarupdate available (" + LastUpdate + ")");
-                            LastUpdate = int.Parse(Info[1]);
 
                             ics = "BEGIN:VCALENDAR" + Environment.NewLine;
                             ics = ics + "VERSION:2.0" + Environment.NewLine;
@@ -168,11 +169,14 @@ namespace WoWCalendarSync
 
                             ics = ics + "END:VCALENDAR";
 
-                            // ASCII encoding turns any non-ASCII character, such as an accented
-                            // name, into '?'.
-                            byte[] bytes = Encoding.ASCII.GetBytes(ics);
+                            byte[] bytes = Encoding.UTF8.GetBytes(ics);
 
-                            UploadData("9999", Convert.ToBase64String(bytes));
+                            // The marker is recorded only once the server has taken the feed, so a
+                            // failed upload is tried again on the next tick.
+                            if (UploadData("9999", Convert.ToBase64String(bytes)))
+                            {
+                                LastUpdate = int.Parse(Info[1]);
+                            }
                         }
                     }
                 }
@@ -202,16 +206,23 @@ namespace WoWCalendarSync
 
         public string GetDataPath()
         {
-            return Directory.GetFiles(WoWPath + "\\WTF\\Account", "CalendarSync.lua", SearchOption.AllDirectories)[0];
+            // An empty path stands for a data file that doesn't exist yet.
+            if (!Directory.Exists(WoWPath + "\\WTF\\Account"))
+            {
+                return "";
+            }
+            return Directory.GetFiles(WoWPath + "\\WTF\\Account", "CalendarSync.lua", SearchOption.AllDirectories).FirstOrDefault() ?? "";
         }
 
         public static bool UploadData(string id, string data)
         {
             string url = ServerUrl + "cal-api.php?id=" + UUID + "&data=" + data;
-            WebClient wc = new WebClient();
-            StreamReader sr = new StreamReader(wc.OpenRead(url));
-            string json = sr.ReadToEnd();
-            sr.Close();
+            string json;
+            using (WebClient wc = new WebClient())
+            using (StreamReader sr = new StreamReader(wc.OpenRead(url)))
+            {
+                json = sr.ReadToEnd();
+            }
 
             GC.Collect();
 

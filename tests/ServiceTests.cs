@@ -135,6 +135,16 @@ namespace WoWCalendarSync
                 service.OnTimer(null, null);
                 Assert.NotNull(Feed());
             }
+
+            // A failed upload is tried again on the next tick.
+            WoWCalendarSync.UUID = Guid.NewGuid().ToString();
+            Game("1765700004");
+            string url = WoWCalendarSync.ServerUrl;
+            WoWCalendarSync.ServerUrl = url + "down/";
+            service.OnTimer(null, null);
+            WoWCalendarSync.ServerUrl = url;
+            service.OnTimer(null, null);
+            Assert.NotNull(Feed());
         }
 
         [Fact]
@@ -174,13 +184,21 @@ namespace WoWCalendarSync
         }
 
         [Fact]
-        public void InstallWithoutRetailIsNotSynced()
+        public void InstallWithoutRetailOrDataFileIsNotSynced()
         {
             Game("1", "_classic_");
             service.StartService();
             Assert.Contains("WoW path not found", Log());
             service.OnTimer(null, null);
             Assert.Null(Feed());
+
+            // A retail install without an account folder, then with an empty one.
+            string install = Path.Combine(folder, "new", "_retail_");
+            Registry.SetValue(Key, "InstallPath", install);
+            service.StartService();
+            Directory.CreateDirectory(Path.Combine(install, "WTF", "Account"));
+            service.StartService();
+            Assert.Equal(3, Log().Split(new[] { "Data file not found" }, StringSplitOptions.None).Length);
         }
 
         [Fact]
