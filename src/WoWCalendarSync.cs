@@ -226,9 +226,9 @@ namespace WoWCalendarSync
 
             GC.Collect();
 
-            dynamic data2 = JsonConvert.DeserializeObject(json);
-            string answer = data2.status;
-            string msg = data2.status_message;
+            dynamic response = JsonConvert.DeserializeObject(json);
+            string answer = response.status;
+            string msg = response.status_message;
 
             if (msg == "OK")
                 return true;
